@@ -28,7 +28,7 @@ namespace GarviTor.Tools.ICPRegistration.Common
 
         private interface IOverlapCalculation
         {
-            bool HaveWeReachedTheOverlapPercentage();
+            bool HaveWeNotYetReachedTheOverlapPercentage();
             void Increment(int voxelIndex);
         }
 
@@ -40,7 +40,7 @@ namespace GarviTor.Tools.ICPRegistration.Common
             {
                 m_NumberOfVoxelsToKeep = (int)Math.Round((totalNumberOfVoxels / 100.0) * overlapPercentage);
             }
-            public bool HaveWeReachedTheOverlapPercentage()
+            public bool HaveWeNotYetReachedTheOverlapPercentage()
             {
                 return m_CumulativeSize < m_NumberOfVoxelsToKeep;
             }
@@ -59,7 +59,7 @@ namespace GarviTor.Tools.ICPRegistration.Common
                 m_NumberOfPointsToKeep = (int)Math.Round((totalNumberOfPoints / 100.0) * overlapPercentage);
                 m_CountOfPointsWithinVoxels = countOfPointsWithinVoxels;
             }
-            public bool HaveWeReachedTheOverlapPercentage()
+            public bool HaveWeNotYetReachedTheOverlapPercentage()
             {
                 return m_CumulativeSize < m_NumberOfPointsToKeep;
             }
@@ -180,7 +180,7 @@ namespace GarviTor.Tools.ICPRegistration.Common
             int currentIndexInDistances = 0;
             int[] indicesOfPointsWithinVoxel = new int[totalNumberOfContainedPoints];
             int numberOfPointsWithinVoxel = 0;
-            while (overlapCalculation.HaveWeReachedTheOverlapPercentage() && currentIndexInDistances < numberOfOccupiedVoxelsFound)
+            while (overlapCalculation.HaveWeNotYetReachedTheOverlapPercentage() && currentIndexInDistances < numberOfOccupiedVoxelsFound)
             {
                 var indexInVoxelInformationArrays = distancesSorted[currentIndexInDistances].indexInVoxelInformationArrays;
                 overlapCalculation.Increment(indexInVoxelInformationArrays);
