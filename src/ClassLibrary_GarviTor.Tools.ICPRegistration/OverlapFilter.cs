@@ -101,7 +101,7 @@ namespace GarviTor.Tools.ICPRegistration.Common
                 indicesToKeep = null;
                 return false;
             }            
-            if (!GetOccupiedVoxelIndices(m_PointsetToReduceOctree, out var voxelIndicesX_ptsToReduce, out var voxelIndicesY_ptsToReduce, out var voxelIndicesZ_ptsToReduce, out var containedPointsCountForPtsToReduce, out var totalNumberOfContainedPointsFOrPtsToReduce, out var numberOfOccupiedVoxelsFoundForPtsToReduce, out errorMessage))
+            if (!GetOccupiedVoxelIndices(m_PointsetToReduceOctree, out var voxelIndicesX_ptsToReduce, out var voxelIndicesY_ptsToReduce, out var voxelIndicesZ_ptsToReduce, out var containedPointsCountForPtsToReduce, out var totalNumberOfContainedPointsForPtsToReduce, out var numberOfOccupiedVoxelsFoundForPtsToReduce, out errorMessage))
             {
                 indicesToKeep = null;
                 return false;
@@ -119,7 +119,7 @@ namespace GarviTor.Tools.ICPRegistration.Common
             {
                 overlapCalculation = new CountViaPoints(m_PointsetToReduceOctree.NumberOfPoints, finalOverlapPercentage, containedPointsCountForPtsToReduce); 
             }
-            if (!GetOverlappedPointIndices(m_PointsetToReduceOctree, voxelIndicesX_ptsToReduce, voxelIndicesY_ptsToReduce, voxelIndicesZ_ptsToReduce, distances, totalNumberOfContainedPointsFOrPtsToReduce, numberOfOccupiedVoxelsFoundForPtsToReduce, overlapCalculation, out indicesToKeep, out errorMessage))
+            if (!GetOverlappedPointIndices(m_PointsetToReduceOctree, voxelIndicesX_ptsToReduce, voxelIndicesY_ptsToReduce, voxelIndicesZ_ptsToReduce, distances, totalNumberOfContainedPointsForPtsToReduce, numberOfOccupiedVoxelsFoundForPtsToReduce, overlapCalculation, out indicesToKeep, out errorMessage))
             {
                 return false;
             }
