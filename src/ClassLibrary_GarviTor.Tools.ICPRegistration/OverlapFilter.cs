@@ -147,8 +147,8 @@ namespace GarviTor.Tools.ICPRegistration.Common
         private void PerformSaitoDistanceTransform(OctreeWithSearchFunctionsWrapper octree, uint[] voxelIndicesX, uint[] voxelIndicesY, uint[] voxelIndicesZ, int numberOfOccupiedVoxelsFound, out SaitoEuclideanDistanceTransformation distanceTransform, Action<string> progressUpdater = null)
         {
             var start = DateTime.Now;
-            var spaceDimension = (int)Math.Pow(2, octree.TreeDepth);
-            distanceTransform = new SaitoEuclideanDistanceTransformation((uint)spaceDimension);
+            var spaceDimension = (uint)Math.Pow(2, octree.TreeDepth);
+            distanceTransform = new SaitoEuclideanDistanceTransformation(spaceDimension);
             for (int i = 0; i < numberOfOccupiedVoxelsFound; i++)
             {
                 distanceTransform.MarkCellAsPopulated(voxelIndicesX[i], voxelIndicesY[i], voxelIndicesZ[i]);
